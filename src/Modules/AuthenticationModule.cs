@@ -44,6 +44,7 @@ namespace Server.Modules
             return Users.Any(n => n.ToLower() == name.ToLower());
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static JObject Authenticate(JObject data)
         {
             var (good_format, username, password) = JsonHelper.Json.Unmake<string, string>(data, "username", "secret");
