@@ -16,6 +16,8 @@ namespace Server
         readonly int databaseId;
         string token;
         Guid playerGuid;
+        // saved only once the stored player is loaded, or known not to exist: else defaults would overwrite it
+        bool loaded;
 
         readonly ServerGame game;
 
@@ -113,6 +115,7 @@ namespace Server
 
         public void Save()
         {
+            if (!loaded) return;
             Console.WriteLine($"Saving Player {databaseId}");
 
             var json = JsonHelper.Json.Make("user_id", databaseId, "gold", Gold, "hp", Hp, "pos_x", Position.X, "pos_y", Position.Y, "weapon_id", WeaponId, "armor_id", ArmorId);
@@ -134,6 +137,7 @@ namespace Server
 
         private void LoadUser(JObject data)
         {
+            if (GameObject.Scene == null) return; // the player left before its load came back
             var (good_format, user_exists, gold, hp, x, y, weapon, armor) = JsonHelper.Json.Unmake<bool, int, int, float, float, string, string>(data, "user_exists", "gold", "hp", "pos_x", "pos_y", "weapon_id", "armor_id");
 
             if(user_exists && good_format)
@@ -147,6 +151,7 @@ namespace Server
             {
                 SetDefault();
             }
+            loaded = good_format || !user_exists;
 
             Sync();
         }

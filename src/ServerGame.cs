@@ -133,6 +133,7 @@ namespace Server
 
         private void NewPlayerAuthenticated(string token, Guid clientId, JObject data)
         {
+            if (!net.Connections.Any(c => c.id == clientId)) return; // the client left while it was authenticated
             var (correct_json, success, id, username) = JsonHelper.Json.Unmake<bool, int, string>(data, "success", "id", "username");
 
             var alreadyJoined = false;

@@ -39,6 +39,12 @@ namespace Server.Modules
             return string.Equals(parent, dir, StringComparison.Ordinal);
         }
 
+        /// <summary>"salt:hash", the hash a salted PBKDF2 of the secret; files from before it hold the secret's plain SHA-512.</summary>
+        private static string HashPassword(string password, byte[] salt)
+        {
+            return Convert.ToHexStringLower(salt) + ":" + Convert.ToHexStringLower(Rfc2898DeriveBytes.Pbkdf2(password, salt, 210000, HashAlgorithmName.SHA512, 64));
+        }
+
         public static bool DoesUserExist(string name)
         {
             return Users.Any(n => n.ToLower() == name.ToLower());
@@ -56,8 +62,6 @@ namespace Server.Modules
                 }
                 authenticationDir.Refresh();
 
-                string savedPasswordHash = password.CalculateSHA512();
-
                 var file = authenticationDir.GetFiles().FirstOrDefault(f => f.Name.ToLower() == username.ToLower());
                 if (file == null)
                 {
@@ -69,7 +73,7 @@ namespace Server.Modules
                     int id = authenticationDir.GetFiles().Length + 1;
                     Users.Add(username);
 
-                    File.WriteAllText(file.FullName, $"{savedPasswordHash}\n{id}");
+                    File.WriteAllText(file.FullName, $"{HashPassword(password, RandomNumberGenerator.GetBytes(16))}\n{id}");
                     return JsonHelper.Json.Make("success", true, "id", id, "username", username);
                 }
 
@@ -77,8 +81,10 @@ namespace Server.Modules
 
                 var passwordAndId = File.ReadAllText(file.FullName);
                 var split = passwordAndId.Split('\n');
-                if (split[0] == savedPasswordHash)
+                var salted = split[0].Split(':');
+                if (split[0] == (salted.Length == 2 ? HashPassword(password, Convert.FromHexString(salted[0])) : password.CalculateSHA512()))
                 {
+                    if (salted.Length != 2) File.WriteAllText(file.FullName, $"{HashPassword(password, RandomNumberGenerator.GetBytes(16))}\n{split[1]}");
                     return JsonHelper.Json.Make("success", true, "id", Int32.Parse(split[1]), "username", username);
                 }
             }

@@ -26,8 +26,14 @@ namespace Server.Tests
                 bob.WaitMessage("bob has joined the game!");
             }
             var saved = File.ReadAllText(Path.Combine(server.dir, "authentication", "alice")).Split('\n');
-            Assert.Equal(Convert.ToHexStringLower(SHA512.HashData("secret"u8)), saved[0]);
-            Assert.NotEqual(saved[1], File.ReadAllText(Path.Combine(server.dir, "authentication", "bob")).Split('\n')[1]); // registered at once
+            var bobs = File.ReadAllText(Path.Combine(server.dir, "authentication", "bob")).Split('\n');
+            Assert.NotEqual(saved[0], bobs[0]); // the same secret, salted apart
+            Assert.NotEqual(saved[1], bobs[1]); // registered at once
+
+            var carols = Path.Combine(server.dir, "authentication", "carol");
+            File.WriteAllText(carols, Convert.ToHexStringLower(SHA512.HashData("secret"u8)) + "\n7"); // stored before salting
+            using (var carol = new Client()) carol.LogIn("carol");
+            Assert.Matches("^[0-9a-f]{32}:[0-9a-f]{128}\n7$", File.ReadAllText(carols));
 
             using var again = new Client();
             again.Authenticate("ALICE");
@@ -135,6 +141,31 @@ namespace Server.Tests
         }
 
         [Fact]
+        public void A_stored_player_is_not_saved_over_when_it_leaves_before_its_load_or_can_not_be_loaded()
+        {
+            using var server = new ServerProcess();
+            using (var alice = new Client()) alice.LogIn("alice");
+            server.ReadWhen("storage/1", d => true);
+            var path = Path.Combine(server.dir, "storage", "1");
+
+            void LeavesKeeping(string stored, bool afterLoad)
+            {
+                File.WriteAllText(path, stored);
+                var lost = server.output.Count(l => l.StartsWith("Connection lost"));
+                using (var alice = new Client())
+                {
+                    alice.Authenticate("alice");
+                    alice.WaitMessage("alice has joined the game!");
+                    if (afterLoad) for (int i = 0; i < 2; i++) alice.Wait("sync", d => (string)d["name"] == "alice"); // the second is the loaded one
+                }
+                Assert.True(SpinWait.SpinUntil(() => server.output.Count(l => l.StartsWith("Connection lost")) > lost, 10000));
+                Assert.False(SpinWait.SpinUntil(() => File.ReadAllText(path) != stored, 1000), "saved over");
+            }
+            LeavesKeeping(new JObject { ["user_id"] = 1, ["gold"] = 42, ["hp"] = 7, ["pos_x"] = 50f, ["pos_y"] = 60f, ["weapon_id"] = "iron_sword", ["armor_id"] = "chainmail" }.ToString(), false);
+            LeavesKeeping("{\"user_id\": 1, \"gold\": 42}", true);
+        }
+
+        [Fact]
         public void Leaving_tells_the_others_destroys_the_player_and_lets_it_log_in_again()
         {
             using var server = new ServerProcess();
@@ -148,6 +179,10 @@ namespace Server.Tests
             alice.WaitMessage("bob has disconnected.");
             alice.Wait("destroy", d => (int)d["id"] == (int)bobsPlayer["id"]);
             server.ReadWhen("storage/2", d => (int)d["user_id"] == 2);
+
+            using (var gone = new Client()) gone.Authenticate("carol"); // leaves while it is authenticated
+            using var carol = new Client();
+            carol.LogIn("carol");
 
             using var again = new Client();
             again.LogIn("bob");
