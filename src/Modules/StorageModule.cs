@@ -9,7 +9,7 @@ namespace Server.Modules
 {
     public static class StorageModule
     {
-        static DirectoryInfo authenticationDir = new DirectoryInfo(Environment.CurrentDirectory).SubDir("storage");
+        static DirectoryInfo storageDir = new DirectoryInfo(Environment.CurrentDirectory).SubDir("storage");
 
         public static void SaveUser(JObject json)
         {
@@ -17,13 +17,13 @@ namespace Server.Modules
             if (good_input)
             {
 
-                if (!authenticationDir.Exists)
+                if (!storageDir.Exists)
                 {
-                    authenticationDir.Create();
-                    authenticationDir.Refresh();
+                    storageDir.Create();
+                    storageDir.Refresh();
                 }
 
-                var file = authenticationDir.SubFile(user_id.ToString());
+                var file = storageDir.SubFile(user_id.ToString());
                 File.WriteAllText(file.FullName, json.ToString());
             }
         }
@@ -34,7 +34,7 @@ namespace Server.Modules
 
             if(good_input)
             {
-                var file = authenticationDir.SubFile(user_id.ToString());
+                var file = storageDir.SubFile(user_id.ToString());
                 if(file.Exists)
                 {
                     JObject data = JsonHelper.Json.Make(File.ReadAllText(file.FullName));
