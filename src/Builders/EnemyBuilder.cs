@@ -1,6 +1,7 @@
 using VikingEngine;
 using GameShared;
 using VikingEngine.Network.Components;
+using VikingEngine.Network.Manager;
 using GameShared.Components;
 
 namespace Server.Builders
@@ -12,8 +13,8 @@ namespace Server.Builders
     class EnemyBuilder : GameObjectBuilder
     {
         EnemyZone zone;
-        VikingEngine.Network.Manager.NetworkManagerServer net;
-        public EnemyBuilder(VikingEngine.Network.Manager.NetworkManagerServer net, GameShared.EnemyZone zone)
+        NetworkManagerServer net;
+        public EnemyBuilder(NetworkManagerServer net, EnemyZone zone)
         {
             this.zone = zone;
             this.net = net;
@@ -38,7 +39,7 @@ namespace Server.Builders
 
             // Syncers are added alongside the component they mirror so clients receive that
             // component's state.
-            o.AddComponent<VikingEngine.Network.Components.TransformSyncer>(new VikingEngine.Network.Components.TransformSyncer());
+            o.AddComponent<TransformSyncer>(new TransformSyncer());
 
             var spriteRenderer = o.AddComponent<SpriteRenderer>(new SpriteRenderer() { Sprite = enemy.sprite, Color = enemy.color, Layer = 0.9f });
             o.AddComponent<SpriteRendererSyncer>(new SpriteRendererSyncer(spriteRenderer));
@@ -47,8 +48,8 @@ namespace Server.Builders
             o.AddComponent<RectColliderSyncer>(new RectColliderSyncer(o.AddComponent<RectCollider>(new RectCollider() { isSolid = false })));
 
             o.AddComponent<EnemyBehavior>(new EnemyBehavior(zone, enemy.level, enemy.Speed, enemy.WaitTime, enemy.MaxHP, enemy.GoldDrop, enemy.Firerate, enemy.Damage, enemy.ProjectileLifetime, enemy.ProjectileSpeed, enemy.IsBoss));
-            // Passes the server network manager so the enemy can check distance to connected
-            // players.
+            // Passes the server network manager so the enemy is synced to clients when it turns
+            // active or inactive.
             o.AddComponent<OnlyActiveWhileNearPlayer>(new OnlyActiveWhileNearPlayer(net));
             // Label reads the name, then "lvl N" on a second line, e.g. "Slime\nlvl 3".
             o.AddComponent<NameTag>(new NameTag($"{enemy.name}\nlvl {enemy.level}", GameColors.Red, "", Color.Transparent));
