@@ -50,8 +50,7 @@ namespace Server
                 ServerChat.I?.SendMessageServer("Once again, The Mad Lad rises from the ashes...");
             }
 
-            var enemyBuilder = new EnemyBuilder(net, zone);
-            net.Instantiate(enemyBuilder, scene, this.net.id);
+            net.Instantiate(new EnemyBuilder(net, zone), scene, this.net.id);
         }
 
         private IEnumerator SpawnCoroutine()

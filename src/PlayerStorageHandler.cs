@@ -119,20 +119,20 @@ namespace Server
             Console.WriteLine($"Saving Player {databaseId}");
 
             var json = JsonHelper.Json.Make("user_id", databaseId, "gold", Gold, "hp", Hp, "pos_x", Position.X, "pos_y", Position.Y, "weapon_id", WeaponId, "armor_id", ArmorId);
-            Engine.NewSafeThread(new Action(
+            Engine.NewSafeThread(
                 delegate
                 {
                     StorageModule.SaveUser(json);
-                })).Start();
+                }).Start();
         }
 
         public void Load()
         {
-            Engine.NewSafeThread(new Action(delegate
+            Engine.NewSafeThread(delegate
             {
                 var result = StorageModule.LoadUser(JsonHelper.Json.Make("id", databaseId));
-                Engine.I.Dispatch(new Action(() => LoadUser(result)));
-            })).Start();
+                Engine.I.Dispatch(() => LoadUser(result));
+            }).Start();
         }
 
         private void LoadUser(JObject data)

@@ -123,12 +123,12 @@ namespace Server
                 return;
             }
 
-            Engine.NewSafeThread(new Action(
+            Engine.NewSafeThread(
                     delegate
                     {
                         var result = AuthenticationModule.Authenticate(JsonHelper.Json.Make(token));
-                        Engine.I.Dispatch(new Action(() => NewPlayerAuthenticated(token, otherId, result)));
-                    })).Start();
+                        Engine.I.Dispatch(() => NewPlayerAuthenticated(token, otherId, result));
+                    }).Start();
         }
 
         private void NewPlayerAuthenticated(string token, Guid clientId, JObject data)
@@ -166,8 +166,6 @@ namespace Server
                 Console.WriteLine($"Authentication failed, kicking {clientId}");
                 this.net.Kick(clientId);
             }
-
-            return;
         }
 
         public override void OnClosing()
